@@ -1,0 +1,51 @@
+using System.Drawing.Text;
+
+namespace SaludVisual.Windows;
+
+/// <summary>
+/// Caracteres y fuentes para iconografía nativa en WinForms (GDI+).
+/// Similar a FontAwesome / Segoe MDL2 en WPF.
+/// </summary>
+internal static class AppGlyphs
+{
+    /// <summary>Inicio — "House" (Segoe MDL2 Assets).</summary>
+    public const char Home = '\uE80F';
+
+    /// <summary>Configuración — "Settings" (Segoe MDL2 Assets).</summary>
+    public const char Settings = '\uE713';
+
+    /// <summary>Calendario — "Calendar" (Segoe MDL2 Assets).</summary>
+    public const char Calendar = '\uE163';
+
+    /// <summary>Info — "Info" (Segoe MDL2 Assets).</summary>
+    public const char Info = '\uE946';
+
+    /// <summary>
+    /// Crea fuente de iconos rasterizada; si no hay familia de iconos instalada,
+    /// usa la familia de texto indicada.
+    /// </summary>
+    public static Font CreateNavIconFont(float sizePt, FontFamily textFamily)
+    {
+        // Tried in order; the first family that constructs wins, otherwise the text family is
+        // used.
+        foreach (var family in new[] { "Segoe MDL2 Assets", "Segoe Fluent Icons" })
+        {
+            try
+            {
+                // Size is interpreted in pixels, not points, despite the parameter name.
+                return new Font(family, sizePt, FontStyle.Regular, GraphicsUnit.Pixel);
+            }
+            catch (ArgumentException)
+            {
+                // Familia no instalada en el equipo
+            }
+        }
+
+        // Último recurso: fuente de texto
+        return new Font(
+            textFamily,
+            sizePt * 0.9f,
+            FontStyle.Regular,
+            GraphicsUnit.Pixel);
+    }
+}
