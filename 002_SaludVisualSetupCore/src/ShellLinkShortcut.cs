@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace SaludVisual.SetupCore;
 
@@ -64,6 +65,52 @@ internal static class ShellLinkShortcut
                 Marshal.FinalReleaseComObject(sl);
         }
     }
+}
+
+/// <summary>
+/// The shell's link object (IShellLinkW). Every method is declared in vtable order, including the
+/// ones nothing calls, because the slot of each call depends on all earlier members.
+/// </summary>
+[ComImport]
+[Guid("000214F9-0000-0000-C000-000000000046")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+internal interface IShellLinkW
+{
+    void GetPath([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder pszFile, int cch, IntPtr pfd, uint fFlags);
+
+    void GetIDList(out IntPtr ppidl);
+
+    void SetIDList(IntPtr pidl);
+
+    void GetDescription([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder pszName, int cch);
+
+    void SetDescription([MarshalAs(UnmanagedType.LPWStr)] string pszName);
+
+    void GetWorkingDirectory([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder pszDir, int cch);
+
+    void SetWorkingDirectory([MarshalAs(UnmanagedType.LPWStr)] string pszDir);
+
+    void GetArguments([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder pszArgs, int cch);
+
+    void SetArguments([MarshalAs(UnmanagedType.LPWStr)] string pszArgs);
+
+    void GetHotkey(out ushort pwHotkey);
+
+    void SetHotkey(ushort wHotkey);
+
+    void GetShowCmd(out int piShowCmd);
+
+    void SetShowCmd(int iShowCmd);
+
+    void GetIconLocation([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder pszIconPath, int cch, out int piIcon);
+
+    void SetIconLocation([MarshalAs(UnmanagedType.LPWStr)] string pszIconPath, int iIcon);
+
+    void SetRelativePath([MarshalAs(UnmanagedType.LPWStr)] string pszPathRel, uint dwReserved);
+
+    void Resolve(IntPtr hwnd, uint fFlags);
+
+    void SetPath([MarshalAs(UnmanagedType.LPWStr)] string pszFile);
 }
 
 /// <summary>

@@ -257,7 +257,7 @@ internal sealed class InstallWizardForm : Form
             TabStop = false,
         };
 
-        var brandLogo = WizardChrome.TryLoadBrandLogo(Assembly.GetExecutingAssembly(), maxSize: 256);
+        var brandLogo = WizardChrome.TryLoadBrandLogo(Assembly.GetExecutingAssembly(), edgePx: 256);
         if (brandLogo != null)
             _headerBrandPic.Image = brandLogo;
         else
