@@ -127,12 +127,8 @@ internal sealed class ControlPanelForm : Form
         _stateLabel.Font = new Font(Font.FontFamily, 12f, FontStyle.Bold);
         _stateLabel.ForeColor = UiTheme.AccentOrange;
         PlaceLabel(page, _stateLabel, 64, 28);
-        PlaceLabel(page, _scheduleLabel, 100, 24);
-        PlaceLabel(page, _hintLabel, 130, 48);
-        _hintLabel.ForeColor = UiTheme.MutedText;
-
-        AddButton(page, _pauseButton, "Pausar", 196, (_, _) => _tray.ControlTogglePause());
-        AddButton(page, new Button(), "Aplicar ahora", 196, (_, _) => _tray.ControlApplyTint()).Left = 170;
+        AddButton(page, _pauseButton, "Pausar", 110, (_, _) => _tray.ControlTogglePause());
+        AddButton(page, new Button(), "Aplicar ahora", 110, (_, _) => _tray.ControlApplyTint()).Left = 170;
         return page;
     }
 
@@ -175,17 +171,22 @@ internal sealed class ControlPanelForm : Form
                 _tray.ControlSetGpu((GpuVendorPreference)_gpuCombo.SelectedIndex);
         };
         page.Controls.Add(_gpuCombo);
+
+        // The next-mode hint sends the user here to set the location.
+        PlaceLabel(page, _locationLabel, 340, 24);
+        AddButton(page, new Button(), "Ubicacion manual...", 368, (_, _) => _tray.ControlShowManualLocation()).Width = 190;
+        var refresh = AddButton(page, new Button(), "Actualizar ubicacion por IP", 368, (_, _) => _tray.ControlRefreshLocationFromIp());
+        refresh.Left = 224;
+        refresh.Width = 230;
         return page;
     }
 
     private Panel BuildCalendarPage()
     {
         var page = NewPage("Calendario");
-        PlaceLabel(page, _locationLabel, 64, 24);
-        AddButton(page, new Button(), "Ubicacion manual...", 104, (_, _) => _tray.ControlShowManualLocation()).Width = 190;
-        var refresh = AddButton(page, new Button(), "Actualizar ubicacion por IP", 104, (_, _) => _tray.ControlRefreshLocationFromIp());
-        refresh.Left = 224;
-        refresh.Width = 230;
+        PlaceLabel(page, _scheduleLabel, 64, 24);
+        PlaceLabel(page, _hintLabel, 94, 48);
+        _hintLabel.ForeColor = UiTheme.MutedText;
         return page;
     }
 

@@ -199,9 +199,10 @@ public class TrayTests
         var panel = Application.OpenForms.OfType<ControlPanelForm>().Single();
         await Ui.Pump();
         Assert.True(panel.Visible);
-        Ui.Find<Label>(panel, "Filtro activo");
-        Ui.Find<Label>(panel, tray.ControlGetScheduleLine());
-        Ui.Find<Label>(panel, tray.ControlGetNextModeHint());
+        Assert.True(Ui.Shown(Ui.Find<Label>(panel, "Filtro activo")));
+        Ui.Find<Button>(panel, "Calendario").PerformClick();
+        Assert.True(Ui.Shown(Ui.Find<Label>(panel, tray.ControlGetScheduleLine())));
+        Assert.True(Ui.Shown(Ui.Find<Label>(panel, tray.ControlGetNextModeHint())));
 
         Ui.Find<Button>(panel, "Configuración").PerformClick();
         var strength = Ui.FindAll<TrackBar>(panel).First();
@@ -254,7 +255,7 @@ public class TrayTests
             fields[0].Text = "40,4168";
             Ui.Find<Button>(dlg, "Aceptar").PerformClick();
         });
-        Ui.Find<Button>(panel, "Calendario").PerformClick();
+        Ui.Find<Button>(panel, "Configuración").PerformClick();
         Ui.Find<Button>(panel, "Ubicacion manual...").PerformClick();
         await dialog;
         Assert.Equal("La latitud debe ser un numero entre -90 y 90.", await refusal!);
