@@ -156,6 +156,7 @@ public class SetupTests
         next.PerformClick();
         await confirm;
         await Ui.Until(() => Ui.Shown(Ui.Find<Label>(form, "Desinstalacion finalizada")), "the Done step", 30);
+        Assert.False(Ui.Find<Button>(form, "Atras").Enabled);
 
         Assert.Null(Reg.Get(Reg.RunKey, "SaludVisual"));
         Assert.False(Reg.Exists(Reg.UninstallKey));

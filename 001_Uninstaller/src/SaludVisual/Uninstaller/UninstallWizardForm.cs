@@ -428,12 +428,13 @@ internal sealed class UninstallWizardForm : Form
         }
         finally
         {
-            // Runs on success and failure, so the buttons never stay disabled.
+            // Runs on success and failure, so Next and Cancel never stay disabled; Back follows
+            // the step the run ended on (usable on Options after a failure, not on Done).
             _workRunning = false;
             _progressBar.MarqueeAnimationSpeed = 0;
             _progressBar.Style = ProgressBarStyle.Blocks;
             _btnNext.Enabled = true;
-            _btnBack.Enabled = true;
+            _btnBack.Enabled = _step > StepGuide && _step < StepProgress;
             _btnCancel.Enabled = true;
         }
     }
