@@ -147,22 +147,11 @@ typedef struct {
     const Slot *linkTable; /* IShellLinkW: the object's identity */
     const Slot *fileTable; /* IPersistFile */
     uint32_t refs;
-    wchar16 *target, *workingDirectory, *description, *iconPath;
+    char *target, *workingDirectory, *description, *iconPath; /* UTF-8 */
     int32_t iconIndex;
 } ShellLink;
 
 static ShellLink *fromFile(void *self) { return (ShellLink *)((char *)self - offsetof(ShellLink, fileTable)); }
-
-static wchar16 *copy16(const wchar16 *s)
-{
-    size_t n = 0;
-    while (s && s[n])
-        n++;
-    wchar16 *c = malloc((n + 1) * sizeof *c);
-    for (size_t i = 0; c && i <= n; i++)
-        c[i] = i < n ? s[i] : 0;
-    return c;
-}
 
 /* UTF-16 to a new UTF-8 string (NULL stays NULL). */
 static char *utf8(const wchar16 *s)
@@ -226,10 +215,10 @@ static uint32_t LinkRelease(ShellLink *link)
 
 static HRESULT NotImplemented(void) { return E_NOTIMPL; }
 
-static HRESULT LinkSet(wchar16 **field, const wchar16 *value)
+static HRESULT LinkSet(char **field, const wchar16 *value)
 {
     free(*field);
-    *field = copy16(value);
+    *field = utf8(value);
     return S_OK;
 }
 
@@ -247,13 +236,6 @@ static HRESULT FileQueryInterface(void *self, const Guid *iid, void **out) { ret
 static uint32_t FileAddRef(void *self) { return LinkAddRef(fromFile(self)); }
 static uint32_t FileRelease(void *self) { return LinkRelease(fromFile(self)); }
 
-static void putLine(FILE *f, const char *name, const wchar16 *value)
-{
-    char *text = utf8(value);
-    fprintf(f, "%s=%s\n", name, text ? text : "");
-    free(text);
-}
-
 static HRESULT Save(void *self, const wchar16 *fileName, int32_t remember)
 {
     (void)remember;
@@ -263,12 +245,10 @@ static HRESULT Save(void *self, const wchar16 *fileName, int32_t remember)
     free(path);
     if (!f)
         return E_FAIL;
-    putLine(f, "Target", link->target);
-    putLine(f, "WorkingDirectory", link->workingDirectory);
-    putLine(f, "Description", link->description);
-    char *icon = utf8(link->iconPath);
-    fprintf(f, "IconLocation=%s,%d\n", icon ? icon : "", link->iconIndex);
-    free(icon);
+    fprintf(f, "Target=%s\nWorkingDirectory=%s\nDescription=%s\nIconLocation=%s,%d\n",
+            link->target ? link->target : "", link->workingDirectory ? link->workingDirectory : "",
+            link->description ? link->description : "", link->iconPath ? link->iconPath : "",
+            link->iconIndex);
     return fclose(f) == 0 ? S_OK : E_FAIL;
 }
 
