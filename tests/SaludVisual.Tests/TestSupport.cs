@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
 using System.Xml.Linq;
 using Microsoft.Win32;
 using Xunit;
@@ -247,17 +248,31 @@ internal static class Ui
     private static SynchronizationContext StartLoop()
     {
         SynchronizationContext? context = null;
+        Exception? failure = null;
         using var ready = new ManualResetEventSlim();
         var thread = new Thread(() =>
         {
-            context = new WindowsFormsSynchronizationContext();
-            SynchronizationContext.SetSynchronizationContext(context);
+            try
+            {
+                context = new WindowsFormsSynchronizationContext();
+                SynchronizationContext.SetSynchronizationContext(context);
+            }
+            catch (Exception ex)
+            {
+                failure = ex;
+                ready.Set();
+                return;
+            }
             ready.Set();
             Application.Run();
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         ready.Wait();
+        if (failure != null)
+        {
+            ExceptionDispatchInfo.Capture(failure).Throw();
+        }
         return context!;
     }
 
