@@ -79,7 +79,8 @@ int EnumDisplayDevices(const wchar16 *device, uint32_t index, DisplayDevice *out
 void *CreateDCW(const wchar16 *driver, const wchar16 *device, const wchar16 *output, void *init)
 {
     (void)driver; (void)output; (void)init;
-    return device && equals(device, MonitorName) ? MonitorDc : NULL;
+    /* As on Windows, a DC is made for a display (adapter) name, not for a monitor's name. */
+    return device && equals(device, AdapterName) ? MonitorDc : NULL;
 }
 
 int DeleteDC(void *dc) { return dc == MonitorDc; }

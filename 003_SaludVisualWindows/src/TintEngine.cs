@@ -198,7 +198,8 @@ internal sealed class TintEngine
                 if (string.IsNullOrEmpty(mon.DeviceName))
                     continue;
 
-                var hdc = CreateDC(null, mon.DeviceName, null, IntPtr.Zero);
+                // The DC is made for the display (the adapter's name); a monitor's name gives none.
+                var hdc = CreateDC(null, adapter.DeviceName, null, IntPtr.Zero);
                 if (hdc == IntPtr.Zero)
                     continue;
                 try
@@ -227,19 +228,20 @@ internal sealed class TintEngine
             {
                 if (SetDeviceGammaRamp(screen, ref ramp))
                     ok = true;
+
+                // The fallback succeeds if either the screen DC or any single monitor accepts the
+                // ramp. Each monitor's DC comes from the screen DC; a null DC would give none.
+                s_enumRamp = ramp;
+                s_enumAnySuccess = false;
+                EnumDisplayMonitors(screen, IntPtr.Zero, EnumMonitorsCallback, IntPtr.Zero);
+                if (s_enumAnySuccess)
+                    ok = true;
             }
             finally
             {
                 ReleaseDC(IntPtr.Zero, screen);
             }
         }
-
-        // The fallback succeeds if either the screen DC or any single monitor accepts the ramp.
-        s_enumRamp = ramp;
-        s_enumAnySuccess = false;
-        EnumDisplayMonitors(IntPtr.Zero, IntPtr.Zero, EnumMonitorsCallback, IntPtr.Zero);
-        if (s_enumAnySuccess)
-            ok = true;
 
         return ok;
     }
