@@ -26,14 +26,17 @@ internal static class AppGlyphs
     /// </summary>
     public static Font CreateNavIconFont(float sizePt, FontFamily textFamily)
     {
-        // Tried in order; the first family that constructs wins, otherwise the text family is
-        // used.
+        // Tried in order; the first installed family wins, otherwise the text family is used.
         foreach (var family in new[] { "Segoe MDL2 Assets", "Segoe Fluent Icons" })
         {
             try
             {
                 // Size is interpreted in pixels, not points, despite the parameter name.
-                return new Font(family, sizePt, FontStyle.Regular, GraphicsUnit.Pixel);
+                var font = new Font(family, sizePt, FontStyle.Regular, GraphicsUnit.Pixel);
+                // A missing family is replaced by a default one without an exception.
+                if (font.Name == family)
+                    return font;
+                font.Dispose();
             }
             catch (ArgumentException)
             {

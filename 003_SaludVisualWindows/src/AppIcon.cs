@@ -28,8 +28,11 @@ internal static class AppIcon
             try
             {
                 using var scaled = new Icon(embeddedIco, size, size);
-                // The clone outlives the disposed scaled icon and is what the caller owns.
-                return (Icon)scaled.Clone();
+                // The clone outlives the disposed scaled icon and is what the caller owns; the
+                // source icon is no longer needed.
+                var icon = (Icon)scaled.Clone();
+                embeddedIco.Dispose();
+                return icon;
             }
             catch
             {
@@ -94,7 +97,8 @@ internal static class AppIcon
             using var icon = TryLoadAppIcon() ?? WizardChrome.CreateProductFallbackIcon(size);
             using var scaledIcon = new Icon(icon, size, size);
             // The extra clone detaches the bitmap from the scaled icon that is disposed on return.
-            return (Bitmap)scaledIcon.ToBitmap().Clone();
+            using var bitmap = scaledIcon.ToBitmap();
+            return (Bitmap)bitmap.Clone();
         }
         catch
         {

@@ -111,7 +111,7 @@ internal static class SunCalculator
         // solar noon above.
         var eqTime = 4 * RadToDeg(y * Math.Sin(2 * DegToRad(l0)) - 2 * e * Math.Sin(DegToRad(m))
                                  + 4 * e * y * Math.Sin(DegToRad(m)) * Math.Cos(2 * DegToRad(l0))
-                                 - 0.5 * y * y * Math.Sin(4 * DegToRad(l0)) - 1.25 * e * e * Math.Sin(4 * DegToRad(m)));
+                                 - 0.5 * y * y * Math.Sin(4 * DegToRad(l0)) - 1.25 * e * e * Math.Sin(2 * DegToRad(m)));
         return (eqTime, decl);
     }
 
