@@ -39,7 +39,7 @@ internal static class ShellLinkShortcut
             if (!string.IsNullOrWhiteSpace(iconPathOrExeFallback) && File.Exists(iconPathOrExeFallback))
                 sl.SetIconLocation(iconPathOrExeFallback, 0);
             else
-                sl.SetIconLocation(targetPath + ",0", 0);
+                sl.SetIconLocation(targetPath, 0);
 
             var dir = Path.GetDirectoryName(shortcutPath);
             if (!string.IsNullOrEmpty(dir))
