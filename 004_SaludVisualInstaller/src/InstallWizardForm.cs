@@ -541,8 +541,8 @@ internal sealed class InstallWizardForm : Form
         {
             // Buttons are re-enabled according to the step that is current when the scan ends. The
             // user may have moved on while the scan was running, so the step at start cannot be
-            // used.
-            _btnNext.Enabled = _step == StepAnalyze;
+            // used; Next is usable on every step that shows it.
+            _btnNext.Enabled = _step < StepProgress;
             _btnBack.Enabled = _step > StepWelcome && _step < StepProgress && !_installRunning;
         }
     }
