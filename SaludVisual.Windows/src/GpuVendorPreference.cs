@@ -1,0 +1,8 @@
+namespace SaludVisual.Windows;
+
+internal enum GpuVendorPreference {
+    Auto,
+    Nvidia,
+    Amd,
+    Intel,
+}
