@@ -67,7 +67,7 @@ internal static class Program
                 LegacyInstallScanner.RegisterAutostart(null);
                 LegacyInstallScanner.RegisterArpEntry(null);
                 LegacyInstallScanner.CreateStartMenuShortcut(null);
-                LegacyInstallScanner.TryLaunchInstalledAppForStoreAccessibility(null);
+                LegacyInstallScanner.TryLaunchInstalledApp(null);
             }
             finally
             {

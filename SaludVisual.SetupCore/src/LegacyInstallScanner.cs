@@ -205,13 +205,13 @@ public static class LegacyInstallScanner
         // written there.
         Directory.CreateDirectory(programsDir);
 
-        TryCreateWshShortcut(Path.Combine(programsDir, StartMenuShortcutFileName), main);
+        TryCreateShortcut(Path.Combine(programsDir, StartMenuShortcutFileName), main);
 
         var desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
         // The desktop path can come back empty, for example on profiles without a desktop folder;
         // in that case only the Start menu shortcut is made.
         if (!string.IsNullOrWhiteSpace(desktop))
-            TryCreateWshShortcut(Path.Combine(desktop, StartMenuShortcutFileName), main);
+            TryCreateShortcut(Path.Combine(desktop, StartMenuShortcutFileName), main);
 
         // Called after both shortcuts, so the shell refreshes its icons once.
         NotifyShellIconRefresh();
@@ -220,7 +220,7 @@ public static class LegacyInstallScanner
     /// <summary>
     /// Inicia la aplicación instalada (queda en la bandeja). Los errores se ignoran.
     /// </summary>
-    public static void TryLaunchInstalledAppForStoreAccessibility(IProgress<string> progress)
+    public static void TryLaunchInstalledApp(IProgress<string> progress)
     {
         progress?.Report("Iniciando Salud Visual (bandeja)...");
         try
@@ -261,7 +261,7 @@ public static class LegacyInstallScanner
     /// <summary>
     /// Vínculo real (IShellLink) cuando existe; <c>WScript.Shell</c> como respaldo.
     /// </summary>
-    private static void TryCreateWshShortcut(string shortcutPath, string exePath)
+    private static void TryCreateShortcut(string shortcutPath, string exePath)
     {
         try
         {

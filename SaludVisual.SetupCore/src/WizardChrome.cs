@@ -29,10 +29,10 @@ public static class WizardChrome
     {
         try
         {
-            var fisiVisualPath = Environment.ProcessPath;
-            if (!string.IsNullOrWhiteSpace(fisiVisualPath))
+            var exePath = Environment.ProcessPath;
+            if (!string.IsNullOrWhiteSpace(exePath))
             {
-                using var assoc = Icon.ExtractAssociatedIcon(fisiVisualPath);
+                using var assoc = Icon.ExtractAssociatedIcon(exePath);
                 if (assoc is not null)
                 {
                     using var scaled = new Icon(assoc, FormIconPx, FormIconPx);
