@@ -24,15 +24,14 @@ internal static class AppGlyphs
     /// Crea fuente de iconos rasterizada; si no hay familia de iconos instalada,
     /// usa la familia de texto indicada.
     /// </summary>
-    public static Font CreateNavIconFont(float sizePt, FontFamily textFamily)
+    public static Font CreateNavIconFont(float sizePx, FontFamily textFamily)
     {
         // Tried in order; the first installed family wins, otherwise the text family is used.
         foreach (var family in new[] { "Segoe MDL2 Assets", "Segoe Fluent Icons" })
         {
             try
             {
-                // Size is interpreted in pixels, not points, despite the parameter name.
-                var font = new Font(family, sizePt, FontStyle.Regular, GraphicsUnit.Pixel);
+                var font = new Font(family, sizePx, FontStyle.Regular, GraphicsUnit.Pixel);
                 // A missing family is replaced by a default one without an exception.
                 if (font.Name == family)
                     return font;
@@ -47,7 +46,7 @@ internal static class AppGlyphs
         // Último recurso: fuente de texto
         return new Font(
             textFamily,
-            sizePt * 0.9f,
+            sizePx * 0.9f,
             FontStyle.Regular,
             GraphicsUnit.Pixel);
     }
