@@ -319,13 +319,12 @@ public static class LegacyInstallScanner
                     null,
                     lnk,
                     [baseDesc + " — proteccion visual y luz azul"]);
-                var iconIco2 = Path.Combine(InstallDirectory, "salud-visual.ico");
                 lnkType.InvokeMember(
                     "IconLocation",
                     System.Reflection.BindingFlags.SetProperty,
                     null,
                     lnk,
-                    [File.Exists(iconIco2) ? iconIco2 : exePath + ",0"]);
+                    [File.Exists(iconIco) ? iconIco : exePath + ",0"]);
                 lnkType.InvokeMember(
                     "Save",
                     System.Reflection.BindingFlags.InvokeMethod,
@@ -474,8 +473,7 @@ public static class LegacyInstallScanner
     public static void StopRunningApp(IProgress<string> progress)
     {
         progress?.Report("Cerrando Salud Visual si esta abierta...");
-        var processes = Process.GetProcessesByName("SaludVisual");
-        foreach (var p in processes)
+        foreach (var p in Process.GetProcessesByName("SaludVisual"))
         {
             try
             {

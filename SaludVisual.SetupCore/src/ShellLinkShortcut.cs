@@ -49,9 +49,8 @@ internal static class ShellLinkShortcut
             if (File.Exists(shortcutPath))
                 File.Delete(shortcutPath);
 
-            IPersistFile ipf = (IPersistFile)sl;
             // The HRESULT from Save is not checked; success is judged by whether the file exists.
-            ipf.Save(shortcutPath, true);
+            ((IPersistFile)sl).Save(shortcutPath, true);
             return File.Exists(shortcutPath);
         }
         catch

@@ -243,7 +243,7 @@ public static class WizardChrome
                 gfx.PixelOffsetMode = PixelOffsetMode.HighQuality;
                 gfx.SmoothingMode = SmoothingMode.HighQuality;
                 // The frame colour shows only at edges lost to rounding.
-                gfx.Clear(WizardChrome.PhotoFrame);
+                gfx.Clear(PhotoFrame);
                 var wRatio = targetWidth / (float)cropped.Width;
                 var hRatio = targetHeight / (float)cropped.Height;
                 // Cover scaling: the larger ratio fills the target and the overflow is trimmed
