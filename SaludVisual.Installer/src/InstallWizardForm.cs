@@ -123,16 +123,16 @@ internal sealed class InstallWizardForm : Form
         if (primary)
         {
             b.BackColor = WizardChrome.Accent;
-            b.ForeColor = System.Drawing.Color.White;
-            b.FlatAppearance.MouseOverBackColor = System.Drawing.Color.FromArgb(255, 150, 75);
-            b.FlatAppearance.MouseDownBackColor = System.Drawing.Color.FromArgb(215, 110, 35);
+            b.ForeColor = Color.White;
+            b.FlatAppearance.MouseOverBackColor = Color.FromArgb(255, 150, 75);
+            b.FlatAppearance.MouseDownBackColor = Color.FromArgb(215, 110, 35);
         }
         else
         {
-            b.BackColor = System.Drawing.Color.FromArgb(48, 46, 72);
+            b.BackColor = Color.FromArgb(48, 46, 72);
             b.ForeColor = WizardChrome.BodyText;
-            b.FlatAppearance.MouseOverBackColor = System.Drawing.Color.FromArgb(58, 56, 88);
-            b.FlatAppearance.MouseDownBackColor = System.Drawing.Color.FromArgb(42, 40, 64);
+            b.FlatAppearance.MouseOverBackColor = Color.FromArgb(58, 56, 88);
+            b.FlatAppearance.MouseDownBackColor = Color.FromArgb(42, 40, 64);
         }
     }
 
@@ -325,7 +325,7 @@ internal sealed class InstallWizardForm : Form
             AutoSize = false,
             Height = 44,
             LinkColor = WizardChrome.Accent,
-            ActiveLinkColor = System.Drawing.Color.FromArgb(255, 170, 90),
+            ActiveLinkColor = Color.FromArgb(255, 170, 90),
             VisitedLinkColor = WizardChrome.Accent,
             DisabledLinkColor = WizardChrome.MutedText,
             BackColor = Color.Transparent,
@@ -770,7 +770,7 @@ internal sealed class InstallWizardForm : Form
             AutoSize = true,
             Tag = url,
             LinkColor = WizardChrome.Accent,
-            ActiveLinkColor = System.Drawing.Color.FromArgb(255, 170, 90),
+            ActiveLinkColor = Color.FromArgb(255, 170, 90),
             VisitedLinkColor = WizardChrome.Accent,
             BackColor = Color.Transparent,
         };

@@ -36,7 +36,7 @@ internal sealed class TrayAppContext : ApplicationContext
         _timer = new System.Windows.Forms.Timer { Interval = (int)TimeSpan.FromMinutes(10).TotalMilliseconds };
         _timer.Tick += (_, _) => ApplyTint();
         _timer.Start();
-        System.Windows.Forms.Application.Idle += OnFirstIdle;
+        Application.Idle += OnFirstIdle;
         // Applied immediately rather than waiting for the first tick; the location may still be
         // unknown here, so the fixed-hours fallback can apply until the lookup posts a fresh
         // ApplyTint.
@@ -50,7 +50,7 @@ internal sealed class TrayAppContext : ApplicationContext
     /// </summary>
     private void OnFirstIdle(object? sender, EventArgs e)
     {
-        System.Windows.Forms.Application.Idle -= OnFirstIdle;
+        Application.Idle -= OnFirstIdle;
         // Stored coordinates, whether manual or from an earlier lookup, are never overwritten
         // automatically; only the explicit menu refresh replaces them.
         if (RegistryConfig.HasStoredCoordinates())
@@ -364,7 +364,7 @@ internal sealed class TrayAppContext : ApplicationContext
         }
 
         using var dlg = new LatLonForm(initialLat, initialLon);
-        if (dlg.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+        if (dlg.ShowDialog() != DialogResult.OK)
         {
             return;
         }
@@ -390,11 +390,11 @@ internal sealed class TrayAppContext : ApplicationContext
                 var (ok, lat, lon) = await LocationService.TryIpGeolocateAsync().ConfigureAwait(false);
                 if (!ok)
                 {
-                    sync?.Post(_ => System.Windows.Forms.MessageBox.Show(
+                    sync?.Post(_ => MessageBox.Show(
                         "No se pudo obtener la ubicacion por IP.",
                         RunValueName,
-                        System.Windows.Forms.MessageBoxButtons.OK,
-                        System.Windows.Forms.MessageBoxIcon.Warning), null);
+                        MessageBoxButtons.OK,
+                        MessageBoxIcon.Warning), null);
                     return;
                 }
 
@@ -410,11 +410,11 @@ internal sealed class TrayAppContext : ApplicationContext
             catch (Exception ex)
             {
                 Log.Write("Actualizar IP: " + ex.Message);
-                sync?.Post(_ => System.Windows.Forms.MessageBox.Show(
+                sync?.Post(_ => MessageBox.Show(
                     "Error al consultar la ubicacion por IP.",
                     RunValueName,
-                    System.Windows.Forms.MessageBoxButtons.OK,
-                    System.Windows.Forms.MessageBoxIcon.Warning), null);
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Warning), null);
             }
         });
     }
@@ -425,12 +425,12 @@ internal sealed class TrayAppContext : ApplicationContext
     /// </summary>
     private void Uninstall()
     {
-        var answer = System.Windows.Forms.MessageBox.Show(
+        var answer = MessageBox.Show(
             "Se quitaran el inicio automatico y la configuracion de SaludVisual. El archivo .exe no se borra solo.\n\nContinuar?",
             "Desinstalar SaludVisual",
-            System.Windows.Forms.MessageBoxButtons.YesNo,
-            System.Windows.Forms.MessageBoxIcon.Question);
-        if (answer != System.Windows.Forms.DialogResult.Yes)
+            MessageBoxButtons.YesNo,
+            MessageBoxIcon.Question);
+        if (answer != DialogResult.Yes)
         {
             return;
         }
@@ -614,7 +614,7 @@ internal sealed class TrayAppContext : ApplicationContext
     /// </summary>
     private static void EnsureStartup()
     {
-        var exe = Environment.ProcessPath ?? System.Windows.Forms.Application.ExecutablePath;
+        var exe = Environment.ProcessPath ?? Application.ExecutablePath;
         using var run = Registry.CurrentUser.OpenSubKey(RunKeyPath, writable: true)
                         ?? Registry.CurrentUser.CreateSubKey(RunKeyPath);
         run?.SetValue(RunValueName, $"\"{exe}\"");
@@ -626,7 +626,7 @@ internal sealed class TrayAppContext : ApplicationContext
     /// </summary>
     protected override void ExitThreadCore()
     {
-        System.Windows.Forms.Application.Idle -= OnFirstIdle;
+        Application.Idle -= OnFirstIdle;
         _timer.Stop();
         _controlPanel?.ForceClose();
         _tintEngine.RestoreNeutralGamma(RegistryConfig.GetGpuVendor());
