@@ -141,10 +141,9 @@ internal sealed class TrayAppContext : ApplicationContext
             ApplyTrayMenuItemColors(_gpuMenuRoot.DropDownItems);
         };
 
-        var trayIcon = AppIcon.LoadTrayIcon(GetPreferredTrayIconSize());
         var icon = new NotifyIcon
         {
-            Icon = trayIcon,
+            Icon = AppIcon.LoadTrayIcon(GetPreferredTrayIconSize()),
             Text = "SaludVisual v2.2.8",
             ContextMenuStrip = menu,
             Visible = true
@@ -294,14 +293,12 @@ internal sealed class TrayAppContext : ApplicationContext
         if (RegistryConfig.TryGetCoordinates(out var lat, out var lon))
         {
             var (rise, set) = SunCalculator.GetSunriseSunsetLocal(now.Date, lat, lon);
-            var night = IsNightSolar(now, lat, lon);
-            return night
+            return IsNightSolar(now, lat, lon)
                 ? $"Noche · Horario solar local {rise:hh\\:mm}–{set:hh\\:mm}"
                 : $"Día · Amanecer {rise:hh\\:mm} · Anochecer {set:hh\\:mm}";
         }
 
-        var fallback = IsNightFallback(now.TimeOfDay);
-        return fallback
+        return IsNightFallback(now.TimeOfDay)
             ? "Noche (sin ubicación: horario aprox. 20:00–7:00)"
             : "Día (sin ubicación: horario aprox. 7:00–20:00)";
     }
