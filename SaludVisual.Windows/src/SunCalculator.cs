@@ -56,12 +56,14 @@ internal static class SunCalculator
 
     private static double NormalizeMinutes(double minutes)
     {
-        for (; minutes < 0; minutes += 1440.0)
+        while (minutes < 0)
         {
+            minutes += 1440.0;
         }
 
-        for (; minutes >= 1440.0; minutes -= 1440.0)
+        while (minutes >= 1440.0)
         {
+            minutes -= 1440.0;
         }
 
         return minutes;
