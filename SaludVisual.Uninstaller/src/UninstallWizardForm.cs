@@ -397,7 +397,7 @@ internal sealed class UninstallWizardForm : Form
         {
             await Task.Run(() =>
             {
-                // The app is stopped first, probably so its files and registry keys are not held
+                // The app is stopped first, so its files and registry keys are not held
                 // or recreated by the running process.
                 LegacyInstallScanner.StopRunningApp(progress);
                 if (wantAutostart)
